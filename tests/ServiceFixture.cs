@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
+using Allabex.Core;
+using Allabex.Core.DomainObjects.Adapters.TaskScheduler;
+using Allabex.Core.Tree;
+using Xunit;
+
+namespace Allabex.WCF.TaskSchedulerService.Tests
+{
+	/// <summary>
+	/// Joins the service as its host does: init, create, handle Error, start.
+	/// </summary>
+	public class ServiceFixture
+	{
+		public ServiceFixture()
+		{
+			var taskSchedulerDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "taskscheduler");
+			if (Directory.Exists(taskSchedulerDir)) Directory.Delete(taskSchedulerDir, true);
+			TaskSchedulerServiceMixin.InitTaskSchedulerService();
+			Service = new TaskSchedulerService();
+			Service.Error += (sender, args) => Errors.Add(args.Exception);
+			Service.StartService();
+			WaitFor(() => ApplicationState.IsRunning);
+		}
+
+		public TaskSchedulerService Service { get; }
+		public List<Exception> Errors { get; } = new List<Exception>();
+
+		public static void WaitFor(Func<bool> condition)
+		{
+			for (var i = 0; i < 300 && !condition(); i++) Thread.Sleep(50);
+			Assert.True(condition());
+		}
+
+		/// <summary>
+		/// Calls a method through ExecuteMethod, as a client does.
+		/// </summary>
+		public object Execute(string methodName, params object[] methodParams)
+		{
+			var stream = new MemoryStream();
+			new BinaryFormatter().Serialize(stream, methodParams);
+			var result = Service.ExecuteMethod(methodName, stream.ToArray());
+			return result == null ? null : new BinaryFormatter().Deserialize(new MemoryStream(result));
+		}
+
+		/// <summary>
+		/// A tree of one folder holding the given task nodes, written as a client sends it.
+		/// </summary>
+		public static byte[] TreeOf(params TaskNodeData[] taskNodes)
+		{
+			var folder = new TreeNode<NodeData> { Data = new NodeData { Link = 1, Name = "Folder" } };
+			foreach (var taskNode in taskNodes) folder.Children.Add(new TreeNode<NodeData> { Data = taskNode });
+			var tree = NodeTree<NodeData>.Provider.NewTree();
+			tree.Children.Add(folder);
+			var stream = new MemoryStream();
+			NodeTreeXmlSerializer.XmlSerialize<NodeData, TreeXmlSerializationAdapter<NodeData>>(tree, stream);
+			return stream.ToArray();
+		}
+	}
+
+	[CollectionDefinition("Service")]
+	public class ServiceCollection : ICollectionFixture<ServiceFixture>
+	{
+	}
+}
