@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using Allabex.Core;
 using Allabex.Core.DomainObjects.Adapters.TaskScheduler;
+using Allabex.Core.DomainObjects.TaskScheduler;
 using Allabex.Core.Tree;
 using Xunit;
 
@@ -15,6 +17,9 @@ namespace Allabex.WCF.TaskSchedulerService.Tests
 	/// </summary>
 	public class ServiceFixture
 	{
+		// SHA-256 of "secret" (the password in App.config) in Base32.
+		public const string SECRET_HASH = "FO4A2U33DWR6HC6TANQ2VBKWQ266B2WNOFRP55VCL7UXX5JHUJNQ====";
+
 		public ServiceFixture()
 		{
 			var taskSchedulerDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "taskscheduler");
@@ -40,10 +45,24 @@ namespace Allabex.WCF.TaskSchedulerService.Tests
 		/// </summary>
 		public object Execute(string methodName, params object[] methodParams)
 		{
+			return Unpack(Service.ExecuteMethod(methodName, Pack(methodParams)));
+		}
+
+		public static byte[] Pack(params object[] methodParams)
+		{
 			var stream = new MemoryStream();
 			new BinaryFormatter().Serialize(stream, methodParams);
-			var result = Service.ExecuteMethod(methodName, stream.ToArray());
+			return stream.ToArray();
+		}
+
+		public static object Unpack(byte[] result)
+		{
 			return result == null ? null : new BinaryFormatter().Deserialize(new MemoryStream(result));
+		}
+
+		public IEnumerable<TaskSchedulerEventObject> EventsOf(int link)
+		{
+			return ((List<TaskSchedulerEventObject>)Execute("GetEventLog")).Where(eventObject => eventObject.Link == link);
 		}
 
 		/// <summary>
@@ -58,6 +77,11 @@ namespace Allabex.WCF.TaskSchedulerService.Tests
 			var stream = new MemoryStream();
 			NodeTreeXmlSerializer.XmlSerialize<NodeData, TreeXmlSerializationAdapter<NodeData>>(tree, stream);
 			return stream.ToArray();
+		}
+
+		public static IEnumerable<NodeData> NodesOf(byte[] tree)
+		{
+			return NodeTreeXmlSerializer.XmlDeserialize<NodeData, TreeXmlSerializationAdapter<NodeData>>(new MemoryStream(tree)).Nodes.Select(node => node.Data);
 		}
 	}
 

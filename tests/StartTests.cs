@@ -14,8 +14,6 @@ namespace Allabex.WCF.TaskSchedulerService.Tests
 	[Collection("Service")]
 	public class StartTests
 	{
-		// SHA-256 of "secret" (the password in App.config) in Base32.
-		private const string SECRET_HASH = "FO4A2U33DWR6HC6TANQ2VBKWQ266B2WNOFRP55VCL7UXX5JHUJNQ====";
 		private readonly ServiceFixture m_fixture;
 
 		public StartTests(ServiceFixture fixture)
@@ -53,8 +51,8 @@ namespace Allabex.WCF.TaskSchedulerService.Tests
 			Assert.True(m_fixture.Service.CheckRemoteAuthorization());
 			section.UseAuthorization = false;
 
-			Assert.True(m_fixture.Service.CheckRemoteAccess("Admin", SECRET_HASH));
-			Assert.False(m_fixture.Service.CheckRemoteAccess("admin", SECRET_HASH.Replace('F', 'G')));
+			Assert.True(m_fixture.Service.CheckRemoteAccess("Admin", ServiceFixture.SECRET_HASH));
+			Assert.False(m_fixture.Service.CheckRemoteAccess("admin", ServiceFixture.SECRET_HASH.Replace('F', 'G')));
 		}
 
 		[Fact]
