@@ -6,8 +6,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using Allabex.Core.Data;
-using Allabex.Core.DomainObjects.Adapters.TaskScheduler;
-using Allabex.Core.Tasks;
 using Xunit;
 
 namespace Allabex.WCF.TaskSchedulerService.Tests
@@ -22,18 +20,13 @@ namespace Allabex.WCF.TaskSchedulerService.Tests
 			m_fixture = fixture;
 		}
 
-		private static TaskNodeData SqlTask(int link, ConnectionSettings connectionSettings, string script)
-		{
-			return new TaskNodeData { Link = link, TaskID = "ExecuteSqlScript", TaskSettings = new SqlScriptTaskSettings { ConnectionSettings = connectionSettings, Script = script } };
-		}
-
 		[Fact]
 		public void TraceOfPostgreSQLTaskHoldsItsStatementAndSqliteHasNone()
 		{
 			var settings = ConfigurationManager.AppSettings;
 			var postgreSQL = new ConnectionSettings { DataSourceType = DataSourceType.PostgreSQL, Server = settings["PostgreSQLServer"], DataBase = settings["PostgreSQLDataBase"], UserName = settings["PostgreSQLUserName"], Password = settings["PostgreSQLPassword"], ClientAppId = "tests" };
 			const string script = "create table if not exists Traced (Id integer)";
-			Assert.True(m_fixture.Service.SaveTaskSchedulerTree(ServiceFixture.TreeOf(SqlTask(20, postgreSQL, script), SqlTask(21, new ConnectionSettings { DataSourceType = DataSourceType.SQLite }, script))));
+			Assert.True(m_fixture.Service.SaveTaskSchedulerTree(ServiceFixture.TreeOf(ServiceFixture.SqlTask(20, postgreSQL, script), ServiceFixture.SqlTask(21, new ConnectionSettings { DataSourceType = DataSourceType.SQLite }, script))));
 			Assert.True((bool)m_fixture.Execute("StartTrace", 20));
 			Assert.False((bool)m_fixture.Execute("StartTrace", 20));
 			m_fixture.Execute("PerformTask", 20, null);
@@ -43,7 +36,7 @@ namespace Allabex.WCF.TaskSchedulerService.Tests
 			File.WriteAllBytes(archive, Convert.FromBase64String((string)m_fixture.Execute("StopTrace", 20)));
 			var unpack = Process.Start(new ProcessStartInfo("7z", "e -so \"" + archive + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
 			Assert.Contains(script, unpack.StandardOutput.ReadToEnd());
-			Assert.False(((TaskNodeData)TaskScheduler.Instance.TaskTree.Nodes.Single(node => node.Data.Link == 20).Data).IsTracing);
+			Assert.Null(m_fixture.Execute("StopTrace", 20));
 
 			m_fixture.Errors.Clear();
 			m_fixture.Execute("StartTrace", 21);

@@ -5,8 +5,10 @@ using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using Allabex.Core;
+using Allabex.Core.Data;
 using Allabex.Core.DomainObjects.Adapters.TaskScheduler;
 using Allabex.Core.DomainObjects.TaskScheduler;
+using Allabex.Core.Tasks;
 using Allabex.Core.Tree;
 using Xunit;
 
@@ -63,6 +65,11 @@ namespace Allabex.WCF.TaskSchedulerService.Tests
 		public IEnumerable<TaskSchedulerEventObject> EventsOf(int link)
 		{
 			return ((List<TaskSchedulerEventObject>)Execute("GetEventLog")).Where(eventObject => eventObject.Link == link);
+		}
+
+		public static TaskNodeData SqlTask(int link, ConnectionSettings connectionSettings, string script, int interval = 0)
+		{
+			return new TaskNodeData { Link = link, TaskID = "ExecuteSqlScript", Interval = interval, TaskSettings = new SqlScriptTaskSettings { ConnectionSettings = connectionSettings, Script = script } };
 		}
 
 		/// <summary>

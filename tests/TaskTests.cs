@@ -17,7 +17,7 @@ namespace Allabex.WCF.TaskSchedulerService.Tests
 	[Collection("Service")]
 	public class TaskTests
 	{
-		private static readonly string s_dataBase = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tasks.sqlite");
+		private static readonly ConnectionSettings s_sqlite = new ConnectionSettings { DataSourceType = DataSourceType.SQLite, DataBase = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tasks.sqlite") };
 		private readonly ServiceFixture m_fixture;
 
 		public TaskTests(ServiceFixture fixture)
@@ -25,16 +25,10 @@ namespace Allabex.WCF.TaskSchedulerService.Tests
 			m_fixture = fixture;
 		}
 
-		private static TaskNodeData SqliteTask(int link, string script, int interval = 0)
-		{
-			var connectionSettings = new ConnectionSettings { DataSourceType = DataSourceType.SQLite, DataBase = s_dataBase };
-			return new TaskNodeData { Link = link, Name = "SQL", TaskID = "ExecuteSqlScript", Interval = interval, TaskSettings = new SqlScriptTaskSettings { ConnectionSettings = connectionSettings, Script = script } };
-		}
-
 		[Fact]
 		public void TreeIsSavedAndLoadedBackWithAuthorization()
 		{
-			var tree = ServiceFixture.TreeOf(SqliteTask(10, "select 1"));
+			var tree = ServiceFixture.TreeOf(ServiceFixture.SqlTask(10, s_sqlite, "select 1"));
 			Assert.True(m_fixture.Service.SaveTaskSchedulerTree(tree));
 			Assert.Equal(tree, m_fixture.Service.LoadTaskSchedulerTree());
 
@@ -74,13 +68,13 @@ namespace Allabex.WCF.TaskSchedulerService.Tests
 		[Fact]
 		public void SqlTaskRunsOnSqliteWithNodeOrManualSettingsAndIsLogged()
 		{
-			File.Delete(s_dataBase);
-			Assert.True(m_fixture.Service.SaveTaskSchedulerTree(ServiceFixture.TreeOf(SqliteTask(12, "create table Runs (Id integer)"))));
+			File.Delete(s_sqlite.DataBase);
+			Assert.True(m_fixture.Service.SaveTaskSchedulerTree(ServiceFixture.TreeOf(ServiceFixture.SqlTask(12, s_sqlite, "create table Runs (Id integer)"))));
 			Assert.Null(m_fixture.Service.PerformTask(12, null));
 			ServiceFixture.WaitFor(() => m_fixture.EventsOf(12).Any());
 			Assert.Equal("Данная задача уже завершена", m_fixture.Service.StopTask(12));
 
-			var manual = (SqlScriptTaskSettings)SqliteTask(0, "insert into Runs values (1)").TaskSettings;
+			var manual = new SqlScriptTaskSettings { ConnectionSettings = s_sqlite, Script = "insert into Runs values (1)" };
 			Assert.Null(m_fixture.Service.PerformTask(12, manual));
 			ServiceFixture.WaitFor(() => m_fixture.EventsOf(12).Count() == 2);
 			Assert.All(m_fixture.EventsOf(12), eventObject => Assert.Equal(TaskResultType.Success, eventObject.Result));
@@ -108,7 +102,7 @@ namespace Allabex.WCF.TaskSchedulerService.Tests
 		[Fact]
 		public void IntervalTaskRunsByItself()
 		{
-			Assert.True(m_fixture.Service.SaveTaskSchedulerTree(ServiceFixture.TreeOf(SqliteTask(14, "select 1", 1))));
+			Assert.True(m_fixture.Service.SaveTaskSchedulerTree(ServiceFixture.TreeOf(ServiceFixture.SqlTask(14, s_sqlite, "select 1", 1))));
 			ServiceFixture.WaitFor(() => m_fixture.EventsOf(14).Count() >= 2);
 		}
 
@@ -123,7 +117,7 @@ namespace Allabex.WCF.TaskSchedulerService.Tests
 			{
 				Assert.Equal("http://localhost:8734/TaskSchedulerServiceTests", m_fixture.Service.Address(host));
 				var client = new ChannelFactory<ITaskSchedulerService>(binding, m_fixture.Service.Address(host)).CreateChannel();
-				var tree = ServiceFixture.TreeOf(SqliteTask(15, "create table if not exists Endpoint (Id integer)"));
+				var tree = ServiceFixture.TreeOf(ServiceFixture.SqlTask(15, s_sqlite, "create table if not exists Endpoint (Id integer)"));
 				Assert.True(client.SaveTaskSchedulerTree(tree));
 				Assert.Null(client.ExecuteMethod("PerformTask", ServiceFixture.Pack(15, null)));
 				ServiceFixture.WaitFor(() => ((List<TaskSchedulerEventObject>)ServiceFixture.Unpack(client.ExecuteMethod("GetEventLog", ServiceFixture.Pack()))).Any(eventObject => eventObject.Link == 15));
