@@ -24,8 +24,10 @@ namespace Allabex.WCF.TaskSchedulerService.Tests
 
 		public ServiceFixture()
 		{
-			var taskSchedulerDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "taskscheduler");
-			if (Directory.Exists(taskSchedulerDir)) Directory.Delete(taskSchedulerDir, true);
+			foreach (var directory in new[] { "taskscheduler", "logs" }.Select(name => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name)))
+			{
+				if (Directory.Exists(directory)) Directory.Delete(directory, true);
+			}
 			TaskSchedulerServiceMixin.InitTaskSchedulerService();
 			Service = new TaskSchedulerService();
 			Service.Error += (sender, args) => Errors.Add(args.Exception);
