@@ -230,7 +230,6 @@ namespace Allabex.Core.DomainModels.Abstract
 {
 	public interface ISimpleModel
 	{
-		ModelKey Key { get; set; }
 	}
 
 	public static class SimpleModelProvider
