@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
@@ -286,6 +287,7 @@ namespace Allabex.WCF.TaskSchedulerService
                 if (!mutex.WaitOne(5000, false))
                 {
                     ErrorHelper.LogError("Нет доступа к сохраненной версии сервиса планировщика задач");
+                    mutex.Dispose();
                     return;
                 }
             }
@@ -302,6 +304,7 @@ namespace Allabex.WCF.TaskSchedulerService
             finally
             {
                 mutex.ReleaseMutex();
+                mutex.Dispose();
             }
         }
 
@@ -314,6 +317,7 @@ namespace Allabex.WCF.TaskSchedulerService
                 if (!mutex.WaitOne(5000, false))
                 {
                     ErrorHelper.LogError("Нет доступа к сохраненной версии сервиса планировщика задач");
+                    mutex.Dispose();
                     return null;
                 }
             }
@@ -335,6 +339,7 @@ namespace Allabex.WCF.TaskSchedulerService
             finally
             {
                 mutex.ReleaseMutex();
+                mutex.Dispose();
             }
             return null;
         }
@@ -365,6 +370,7 @@ namespace Allabex.WCF.TaskSchedulerService
             catch (Exception ex)
             {
                 OnError(this, ex);
+                text = ex.GetExceptionMessage();
             }
             return text;
         }
@@ -430,12 +436,16 @@ namespace Allabex.WCF.TaskSchedulerService
                 var sqlTraceModel = GetSqlTraceModel(connectionSettings, new SqlTraceIdentifier { IsRemote = connectionSettings.ByWebService, DataSourceType = connectionSettings.DataSourceType, ClientAppId = connectionSettings.ClientAppId });
                 sqlTraceModel.StartTrace();
                 var timer = SetTimer(taskNodeData, sqlTraceModel);
-                m_sqlTraceModels.Add(taskNodeData.Link.ToString(), new Tuple<SqlTraceModel, Timer>(sqlTraceModel, timer));
+                lock (m_sqlTraceModels)
+                {
+                    m_sqlTraceModels.Add(taskNodeData.Link.ToString(), new Tuple<SqlTraceModel, Timer>(sqlTraceModel, timer));
+                }
                 taskNodeData.IsTracing = true;
             }
             catch (Exception ex)
             {
                 OnError(this, ex);
+                return false;
             }
             return true;
         }
@@ -444,10 +454,14 @@ namespace Allabex.WCF.TaskSchedulerService
         {
             var timer = new Timer(delegate
                                   {
-                                      if (!m_sqlTraceModels.ContainsKey(taskNodeData.Link.ToString())) return;
-                                      sqlTraceModel.StopTrace();
-                                      m_sqlTraceModels.Remove(taskNodeData.Link.ToString());
-                                      taskNodeData.IsTracing = false;
+                                      lock (m_sqlTraceModels)
+                                      {
+                                          if (!m_sqlTraceModels.ContainsKey(taskNodeData.Link.ToString())) return;
+                                          sqlTraceModel.StopTrace();
+                                          m_sqlTraceModels[taskNodeData.Link.ToString()].Item2.Dispose();
+                                          m_sqlTraceModels.Remove(taskNodeData.Link.ToString());
+                                          taskNodeData.IsTracing = false;
+                                      }
                                   });
             timer.Change(TimeSpan.FromHours(24), TimeSpan.FromMilliseconds(-1));
             return timer;
@@ -461,15 +475,18 @@ namespace Allabex.WCF.TaskSchedulerService
                 if (treeNode == null) return null;
                 var taskNodeData = (TaskNodeData)treeNode.Data;
                 if (!taskNodeData.IsTracing || !(taskNodeData.TaskSettings is IDataSourceTaskSettings)) return null;
-                var sqlTraceModel = m_sqlTraceModels.ContainsKey(taskNodeData.Link.ToString()) ? m_sqlTraceModels[taskNodeData.Link.ToString()].Item1 : null;
-                if (sqlTraceModel == null) return null;
-                sqlTraceModel.QueryResults = new Dictionary<int, SniffedQueryResult>();
-                sqlTraceModel.UpdateTrace();
-                sqlTraceModel.StopTrace();
-                m_sqlTraceModels[taskNodeData.Link.ToString()].Item2.Change(-1, -1);
-                m_sqlTraceModels.Remove(taskNodeData.Link.ToString());
-                taskNodeData.IsTracing = false;
-                return Convert.ToBase64String(sqlTraceModel.SaveTraceToByteArray());
+                lock (m_sqlTraceModels)
+                {
+                    var sqlTraceModel = m_sqlTraceModels.ContainsKey(taskNodeData.Link.ToString()) ? m_sqlTraceModels[taskNodeData.Link.ToString()].Item1 : null;
+                    if (sqlTraceModel == null) return null;
+                    sqlTraceModel.QueryResults = new Dictionary<int, SniffedQueryResult>();
+                    sqlTraceModel.UpdateTrace();
+                    sqlTraceModel.StopTrace();
+                    m_sqlTraceModels[taskNodeData.Link.ToString()].Item2.Dispose();
+                    m_sqlTraceModels.Remove(taskNodeData.Link.ToString());
+                    taskNodeData.IsTracing = false;
+                    return Convert.ToBase64String(sqlTraceModel.SaveTraceToByteArray());
+                }
             }
             catch (Exception ex)
             {
@@ -597,11 +614,11 @@ namespace Allabex.WCF.TaskSchedulerService
                 object[] methodParamsArray;
                 using (var stream = new MemoryStream(methodParams))
                 {
-                    var binaryFormatter = new BinaryFormatter();
+                    var binaryFormatter = new BinaryFormatter { Binder = new MethodParamsBinder() };
                     methodParamsArray = (object[])binaryFormatter.Deserialize(stream);
                 }
 
-                var methodInfo = typeof(TaskSchedulerService).GetMethods().SingleOrDefault(mi => mi.Name.Equals(methodName, StringComparison.CurrentCultureIgnoreCase));
+                var methodInfo = typeof(TaskSchedulerService).GetMethods().SingleOrDefault(mi => mi.Name.Equals(methodName, StringComparison.CurrentCultureIgnoreCase) && mi.GetParameters().Length == (methodParamsArray?.Length ?? 0));
                 if (methodInfo == null) throw new Exception("Метод '" + methodName + "' для выполнения не найден.");
                 
                 try
@@ -633,6 +650,32 @@ namespace Allabex.WCF.TaskSchedulerService
                     binaryFormatter.Serialize(stream, new Exception(ex.GetExceptionMessage()));
                     return stream.ToArray();
                 }
+            }
+        }
+
+        #endregion
+
+        #region MethodParamsBinder
+
+        /// <summary>
+        /// Допускает в параметрах ExecuteMethod только значения, строки и типы сборок Allabex.
+        /// </summary>
+        private sealed class MethodParamsBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(Assembly.CreateQualifiedName(assemblyName, typeName));
+                if (type == null || !IsAllowed(type)) throw new SerializationException("Тип '" + typeName + "' недопустим в параметрах метода.");
+                return type;
+            }
+
+            private static bool IsAllowed(Type type)
+            {
+                if (type.IsArray) return IsAllowed(type.GetElementType());
+                if (!type.GetGenericArguments().All(IsAllowed)) return false;
+                return type.Assembly == typeof(object).Assembly
+                    ? type.IsValueType || type == typeof(string)
+                    : type.Assembly.GetName().Name.IndexOf("Allabex", StringComparison.Ordinal) >= 0;
             }
         }
 

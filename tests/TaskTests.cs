@@ -47,9 +47,10 @@ namespace Allabex.WCF.TaskSchedulerService.Tests
 		}
 
 		[Fact]
-		public void ExecuteMethodCallsByNameAndAnswersUnknownNameWithException()
+		public void ExecuteMethodCallsByNameAndAnswersUnknownNameOrParamTypeWithException()
 		{
-			Assert.Equal("Задача не найдена", m_fixture.Execute("PerformTask", 999, null));
+			Assert.Equal("Задача не найдена", m_fixture.Execute("PerformTask", 999, new SqlScriptTaskSettings { ConnectionSettings = s_sqlite }));
+			Assert.IsType<Exception>(m_fixture.Execute("Equals", new Version(1, 0)));
 			var error = Assert.IsType<Exception>(m_fixture.Execute("NoSuchMethod"));
 			Assert.Contains("NoSuchMethod", error.Message);
 		}
