@@ -202,9 +202,9 @@ namespace Allabex.WCF.TaskSchedulerService
 
                         try
                         {
-                            var assemlby = Assembly.Load(assemblyName);
-                            if (assemlby == null) continue;
-                            assemblies.Add(assemlby);
+                            var assembly = Assembly.Load(assemblyName);
+                            if (assembly == null) continue;
+                            assemblies.Add(assembly);
                         }
                         catch 
                         {
