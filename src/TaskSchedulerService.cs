@@ -60,7 +60,7 @@ namespace Allabex.WCF.TaskSchedulerService
 
         #endregion
 
-        #region Propetries
+        #region Properties
 
         public string Brief
         {
