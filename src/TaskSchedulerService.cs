@@ -463,7 +463,7 @@ namespace Allabex.WCF.TaskSchedulerService
                                           taskNodeData.IsTracing = false;
                                       }
                                   });
-            timer.Change(TimeSpan.FromHours(24), TimeSpan.FromMilliseconds(-1));
+            timer.Change(TimeSpan.FromHours(24), Timeout.InfiniteTimeSpan);
             return timer;
         }
 
